@@ -67,9 +67,9 @@ namespace Landenia.OfferService.SanityChecker
             {
                 throw new Exception("setParam Configuration file is missing parameter : " + Resource);
             }
-            // A node that has no value attribute makes this line throw NullReferenceException. An
-            // empty value is rejected just below.
-            string ConnectionParameterValue = ConnectionParameter.Attributes["value"].Value;
+            // A node that has no value attribute gives null here, which is rejected just below like
+            // an empty value.
+            string ConnectionParameterValue = ConnectionParameter.Attributes["value"]?.Value;
             if (ConnectionParameterValue == null || ConnectionParameterValue == string.Empty)
             {
                 throw new Exception("setParam Configuration file is missing required value at parameter : " + Resource);
@@ -290,7 +290,7 @@ namespace Landenia.OfferService.SanityChecker
             {
 
                 // If neither -s nor -r is given, nothing runs and Main returns 0.
-                Parser.Default.ParseArguments(args, options);
+                Parser.Default.ParseArguments(() => options, args);
 
                 // Runs before RunningEnvironment is read, so the file is already rewritten by the
                 // time the setting is looked up.
@@ -372,15 +372,5 @@ namespace Landenia.OfferService.SanityChecker
 
         [Option('v', "Verbose", Required = false, HelpText = "Verbose output to help with debugging")]
         public bool Verbose { get; set; }
-
-        [ParserState]
-        public IParserState LastParserState { get; set; }
-
-        [HelpOption]
-        public string GetUsage()
-        {
-            // Builds the usage text, including parse error messages, when help is requested.
-            return HelpText.AutoBuild(this, (HelpText current) => HelpText.DefaultParsingErrorsHandler(this, current), false);
-        }
     } 
 }
