@@ -99,7 +99,11 @@ namespace Landenia.OfferService.SanityChecker.Tests
         /// <summary>Starts the stand-in with the configured API user and points the config at it.</summary>
         private void UseStub(params string[] groups)
         {
-            string address = StartStub(Setting("ApiUser"), Setting("SharedSecret"), groups);
+            SetEndpoint(StartStub(Setting("ApiUser"), Setting("SharedSecret"), groups));
+        }
+
+        private void SetEndpoint(string address)
+        {
             File.WriteAllText(configPath, File.ReadAllText(configPath).Replace(Setting("OfferServiceEndpoint"), address));
         }
 
@@ -196,8 +200,7 @@ namespace Landenia.OfferService.SanityChecker.Tests
         [Fact]
         public void Run_RefusedOrEmptyAnswer_PrintsErrorWithoutTable()
         {
-            string address = StartStub("someone-else", "other-secret", "Cache=127.0.0.1:" + FreePort());
-            File.WriteAllText(configPath, File.ReadAllText(configPath).Replace(Setting("OfferServiceEndpoint"), address));
+            SetEndpoint(StartStub("someone-else", "other-secret", "Cache=127.0.0.1:" + FreePort()));
             var refused = Run("-r");
             Assert.Equal(1, refused.Code);
             Assert.Contains(Failure, refused.Output);
@@ -214,7 +217,7 @@ namespace Landenia.OfferService.SanityChecker.Tests
         [Fact]
         public void Run_UnreachableService_PrintsItsErrorWithoutTable()
         {
-            File.WriteAllText(configPath, File.ReadAllText(configPath).Replace(Setting("OfferServiceEndpoint"), "http://127.0.0.1:" + FreePort() + "/"));
+            SetEndpoint("http://127.0.0.1:" + FreePort() + "/");
             var result = Run("-r");
             Assert.Equal(1, result.Code);
             Assert.Contains("Connection refused", result.Output);
