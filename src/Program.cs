@@ -250,9 +250,9 @@ namespace Landenia.OfferService.SanityChecker
             sb.Clear();
             sb.Append(VERTICAL_LINE);
             sb.Append(columns[0]);
-            // A group name plus the " check " suffix must fit in 45 characters, or PadRight throws
-            // here.
-            sb.Append(string.Empty.PadRight((3 * tableWidth / 4) - columns[0].Length));
+            // A group name plus the " check " suffix that is longer than 45 characters gets no
+            // padding and pushes the rest of its line to the right.
+            sb.Append(string.Empty.PadRight(Math.Max(0, (3 * tableWidth / 4) - columns[0].Length)));
             sb.Append(VERTICAL_LINE);
             Console.Write(sb);
             sb.Clear();

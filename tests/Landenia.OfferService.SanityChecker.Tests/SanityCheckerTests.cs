@@ -174,12 +174,15 @@ namespace Landenia.OfferService.SanityChecker.Tests
         {
             var open = new TcpListener(IPAddress.Loopback, 0);
             open.Start();
-            UseStub("Database=127.0.0.1:" + ((IPEndPoint)open.LocalEndpoint).Port);
+            int port = ((IPEndPoint)open.LocalEndpoint).Port;
+            UseStub("Database=127.0.0.1:" + port, "OfferServiceReportingDatabaseConnection=127.0.0.1:" + port);
             var result = Run("-r");
             var go = Run("-r", "-g");
             open.Stop();
             Assert.Equal(0, result.Code);
             Assert.Contains("│Database check                               │Success        │", result.Output);
+            // A name longer than the first column pushes its status right; the row is still printed.
+            Assert.Contains("│OfferServiceReportingDatabaseConnection check │Success        │", result.Output);
             Assert.Equal(0, go.Code);
             Assert.Contains("|Database check                               |Success        |", go.Output);
             Assert.Contains("\n---------------------------------------------------------------\n", go.Output);
