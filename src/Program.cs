@@ -242,7 +242,6 @@ namespace Landenia.OfferService.SanityChecker
 
         private static void PrintRow(params string[] columns)
         {
-            var width = (tableWidth - columns.Length) / columns.Length;
             var sb = new StringBuilder();
 
             sb.Append(String.Format("{0}{1}{2}{3}{4}", LEFT_JOINT, string.Empty.PadLeft((3 * tableWidth / 4), HORIZONTAL_LINE), JOINT, string.Empty.PadLeft((tableWidth / 4), HORIZONTAL_LINE), RIGHT_JOINT));
