@@ -1,5 +1,4 @@
 using CommandLine;
-using CommandLine.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Landenia.Common.DTO;
@@ -146,7 +145,7 @@ namespace Landenia.OfferService.SanityChecker
             {
                 Landenia.Internal.Managers.OfferService apiManager = new Landenia.Internal.Managers.OfferService();
 
-                Landenia.Internal.Contracts.Objects.OfferServiceResponseObject response = apiManager.CallRunSanityCheckInternalAPI(userInformation.ApiUser, userInformation.SharedSecret, ht, false);
+                OfferServiceResponseObject response = apiManager.CallRunSanityCheckInternalAPI(userInformation.ApiUser, userInformation.SharedSecret, ht, false);
                 JObject jResults = JObject.Parse(response.RawServiceResponse);
                 SanityCheckGroupObjects = JsonConvert.DeserializeObject<List<SanityCheckGroupObject>>(jResults.GetValue("Data")["SanityCheckGroupObjects"].ToString());
 
